@@ -73,6 +73,93 @@ public sealed class DocumentWindowTests : IDisposable
         Assert.Equal("Espera a que termine de cargar el ticket.", Status(missing).Text);
     }
 
+    [Fact]
+    public void SelectsTheSavedPrinterElseATicketPrinterAndSavesANewChoice()
+    {
+        Directory.CreateDirectory(Path.GetDirectoryName(PrinterConfigPath)!);
+        File.WriteAllText(PrinterConfigPath, "Desinstalada");
+        Assert.Equal("POS-80", Toolbar(Show("/")).OfType<ToolStripComboBox>().Single().SelectedItem);
+
+        File.WriteAllText(PrinterConfigPath, "oficina");
+        var printers = Toolbar(Show("/")).OfType<ToolStripComboBox>().Single();
+        Assert.Equal("Oficina", printers.SelectedItem);
+
+        printers.SelectedItem = "POS-80";
+        Assert.Equal("POS-80", File.ReadAllText(PrinterConfigPath));
+    }
+
+    [Fact]
+    public void PrintsDirectlyTheCopiesThePageAsksForOnceItHasLoaded()
+    {
+        Pages["/copias"] = "<html data-belroza-print-copies=\"2\"><head><title>Ticket</title></head></html>";
+        var form = Show("/copias");
+        Button(form, "Imprimir directo").PerformClick();
+        Assert.Equal("Espera a que termine de cargar el ticket.", Status(form).Text);
+
+        Initialize(form);
+        Button(form, "Imprimir directo").PerformClick();
+        PumpUntil(() => Status(form).Text.Contains("enviadas"));
+        Assert.Equal("2 copias enviadas correctamente a POS-80.", Status(form).Text);
+    }
+
+    [Fact]
+    public void PrintsWhenThePageCallsWindowPrintAndIgnoresOtherMessages()
+    {
+        Pages["/auto"] = "<html data-belroza-print-copies=\"9\"><body><script>window.print();</script></body></html>";
+        Pages["/otro"] = "<html><body><script>window.chrome.webview.postMessage({ type: 'otro' });</script></body></html>";
+
+        var form = Load("/auto");
+        PumpUntil(() => Status(form).Text.Contains("enviadas"));
+        Assert.Equal("3 copias enviadas correctamente a POS-80.", Status(form).Text);
+
+        var other = Load("/otro");
+        PumpUntil(() => false, TimeSpan.FromSeconds(1));
+        Assert.Equal("Lista para imprimir en POS-80", Status(other).Text);
+    }
+
+    [Fact]
+    public void OpensThePrintPreviewOnceThePageHasLoaded()
+    {
+        Pages["/vista"] = "<html><body>Ticket</body></html>";
+        var form = Show("/vista");
+        Button(form, "Vista de impresión").PerformClick();
+        Assert.Equal("Espera a que termine de cargar el ticket.", Status(form).Text);
+        Assert.Empty(Application.OpenForms.OfType<PrintPreviewDialog>());
+
+        Initialize(form);
+        Button(form, "Vista de impresión").PerformClick();
+        Assert.Single(Application.OpenForms.OfType<PrintPreviewDialog>());
+    }
+
+    [Fact]
+    public void LoadsLocalNewWindowsInPlaceAndClosesOnWindowClose()
+    {
+        Pages["/abre"] = "<html><head><title>Abre</title></head><body><script>window.open('destino');</script></body></html>";
+        Pages["/destino"] = "<html><head><title>Destino</title></head></html>";
+        Pages["/cierra"] = "<html><body><script>window.close();</script></body></html>";
+
+        var form = Load("/abre");
+        PumpUntil(() => form.Text == "Destino - BELROZA POS");
+        Assert.Equal("Destino - BELROZA POS", form.Text);
+
+        var closing = Show("/cierra");
+        Initialize(closing);
+        PumpUntil(() => closing.IsDisposed);
+        Assert.True(closing.IsDisposed);
+    }
+
+    [Fact]
+    public void WritesMessagesAndExceptionsToTheLog()
+    {
+        var marker = Guid.NewGuid().ToString();
+        AppLog.Write("Mensaje " + marker);
+        AppLog.WriteException("Fallo " + marker, new InvalidOperationException("causa"));
+
+        var lines = File.ReadAllLines(Path.Combine(SolvoliaFolder, "logs", "desktop.log"));
+        Assert.Contains(lines, line => line.EndsWith("| Mensaje " + marker));
+        Assert.Contains(lines, line => line.Contains("| Fallo " + marker + " | System.InvalidOperationException: causa"));
+    }
+
     private static BrowserChildForm Show(string path)
     {
         var environment = CoreWebView2Environment.CreateAsync().GetAwaiter().GetResult();
