@@ -33,10 +33,6 @@ public class CoreWebView2
     private readonly List<string> _scripts = [];
     private Engine _engine = new();
 
-    internal CoreWebView2()
-    {
-    }
-
     public event EventHandler<CoreWebView2NavigationStartingEventArgs> NavigationStarting;
     public event EventHandler<CoreWebView2NavigationCompletedEventArgs> NavigationCompleted;
     public event EventHandler<object> DocumentTitleChanged;
