@@ -161,7 +161,6 @@ public class CoreWebView2
         {
             document.PrinterSettings.PrinterName = printSettings.PrinterName;
         }
-        document.DefaultPageSettings.Landscape = printSettings.Orientation != CoreWebView2PrintOrientation.Portrait;
         document.DefaultPageSettings.Margins = new Margins(
             Hundredths(printSettings.MarginLeft),
             Hundredths(printSettings.MarginRight),
