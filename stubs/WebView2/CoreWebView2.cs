@@ -84,7 +84,7 @@ public class CoreWebView2
         NavigationStarting?.Invoke(this, starting);
         if (starting.Cancel)
         {
-            NavigationCompleted?.Invoke(this, new(false));
+            NavigationCompleted?.Invoke(this, new(false, CoreWebView2WebErrorStatus.OperationCanceled));
             return;
         }
 

@@ -47,9 +47,12 @@ public class CoreWebView2NavigationStartingEventArgs(string uri) : EventArgs
     public bool Cancel { get; set; }
 }
 
-public class CoreWebView2NavigationCompletedEventArgs(bool isSuccess) : EventArgs
+public enum CoreWebView2WebErrorStatus { Unknown, OperationCanceled }
+
+public class CoreWebView2NavigationCompletedEventArgs(bool isSuccess, CoreWebView2WebErrorStatus webErrorStatus = CoreWebView2WebErrorStatus.Unknown) : EventArgs
 {
     public bool IsSuccess { get; } = isSuccess;
+    public CoreWebView2WebErrorStatus WebErrorStatus { get; } = webErrorStatus;
 }
 
 public class CoreWebView2NewWindowRequestedEventArgs(string uri) : EventArgs

@@ -8,6 +8,7 @@ using System.Text;
 using System.Threading;
 using System.Windows.Forms;
 using Microsoft.Web.WebView2.Core;
+using Microsoft.Web.WebView2.WinForms;
 using Xunit;
 
 namespace BELROZA.POS.Desktop.Tests;
@@ -65,6 +66,11 @@ public sealed class DocumentWindowTests : IDisposable
         Assert.Equal("Ticket 7 - BELROZA POS", form.Text);
         Assert.Equal("Lista para imprimir en POS-80", Status(form).Text);
         Assert.Equal("Caja BELROZA POS", Load("/propio").Text);
+
+        form.Controls.OfType<WebView2>().Single().Source = new Uri("http://localhost:5001/externo");
+        Assert.Equal("Lista para imprimir en POS-80", Status(form).Text);
+        Button(form, "Imprimir directo").PerformClick();
+        Assert.Equal("Ticket enviado correctamente a POS-80.", Status(form).Text);
 
         var missing = Load("/no-existe");
         Assert.Equal("No se pudo cargar el documento.", Status(missing).Text);

@@ -119,10 +119,10 @@ internal sealed class BrowserChildForm : Form
 
         core.NavigationStarting += (_, args) =>
         {
-            _documentReady = false;
-            SetStatus("Cargando documento...");
             if (IsAllowedLocalUri(args.Uri) || string.Equals(args.Uri, "about:blank", StringComparison.OrdinalIgnoreCase))
             {
+                _documentReady = false;
+                SetStatus("Cargando documento...");
                 return;
             }
 
@@ -131,6 +131,10 @@ internal sealed class BrowserChildForm : Form
         };
         core.NavigationCompleted += (_, args) =>
         {
+            if (_documentReady && args.WebErrorStatus == CoreWebView2WebErrorStatus.OperationCanceled)
+            {
+                return;
+            }
             _documentReady = args.IsSuccess;
             SetStatus(
                 args.IsSuccess ? GetPrinterStatusText() : "No se pudo cargar el documento.",
