@@ -339,8 +339,8 @@ internal sealed class BrowserChildForm : Form
             return;
         }
 
-        var copies = Math.Clamp(requestedCopies ?? await ReadConfiguredCopiesAsync(), 1, 3);
         _printing = true;
+        var copies = Math.Clamp(requestedCopies ?? await ReadConfiguredCopiesAsync(), 1, 3);
         _directPrintButton.Enabled = false;
         _printerCombo.Enabled = false;
         SetStatus(
